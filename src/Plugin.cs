@@ -8,14 +8,14 @@ using Peak.Afflictions;
 
 namespace KickBecomeBones
 {
-    [BepInPlugin("com.kickbecomebonesfix.plugin", "KickBecomeBonesFix", "1.0.0")]
+    [BepInPlugin(Id, Name, Version)]
     public partial class Plugin : BaseUnityPlugin
     {
         public const string Id = "com.kickbecomebonesfix.plugin";
         public const string Name = "KickBecomeBonesFix";
         public const string Version = "1.0.0";
 
-        internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("KickBecomeBonesFix");
+        internal static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource(Name);
         internal static Plugin instance;
         internal static NoticeRenderer renderer;
 
@@ -126,7 +126,7 @@ namespace KickBecomeBones
         private void Awake()
         {
             instance = this;
-            Log.LogInfo("KickBecomeBonesFix 1.0.0 loading.");
+            Log.LogInfo(Name + " " + Version + " loading.");
             // Each patch class is applied on its own, so one missing game method does not stop the
             // other patches.
             var harmony = new Harmony(Id);
@@ -138,7 +138,7 @@ namespace KickBecomeBones
             TryPatch(harmony, typeof(ShieldForceReceiverPatchNoInfo));
             TryPatch(harmony, typeof(ShieldFallReceiverPatch));
             TryPatch(harmony, typeof(ShieldFallReceiverPatchNoInfo));
-            Log.LogInfo("KickBecomeBonesFix 1.0.0 ready. Kickers die; kicked players stay in place; kick notices on screen.");
+            Log.LogInfo(Name + " " + Version + " ready. Kickers die; kicked players stay in place; kick notices on screen.");
         }
 
         internal static void TryPatch(Harmony harmony, System.Type type)
