@@ -109,7 +109,7 @@ namespace KickBecomeBones
                     // Linear fade over the last second. For example, age 5.5 gives alpha 0.5, and
                     // age 6 gives 0, after which the notice is removed.
                     if (age > 5.0f)
-                        alpha = 1f - (age - 5.0f) * 1f;
+                        alpha = 1f - (age - 5.0f);
                     Rect r = new Rect((Screen.width - width) / 2f, y, width, height);
                     // GUI.color is global. It is restored so other OnGUI drawers are not tinted.
                     Color prev = GUI.color;
@@ -149,8 +149,7 @@ namespace KickBecomeBones
 
         internal static void ShowNotice(string text, Color color)
         {
-            var n = new Notice { Text = text, ShownAt = Time.time, TextColor = color };
-            notices.Add(n);
+            notices.Add(new Notice { Text = text, ShownAt = Time.time, TextColor = color });
             Log.LogInfo("[踢击提示] " + text);
             EnsureRenderer();
         }
@@ -199,7 +198,7 @@ namespace KickBecomeBones
                 var view = c.refs.view;
                 if (view == null) continue;
                 var ctrl = view.Controller;
-                if (ctrl != null && ((System.Object)ctrl).Equals(sender))
+                if (ctrl != null && ctrl.Equals(sender))
                     return c;
             }
             return null;
@@ -270,8 +269,7 @@ namespace KickBecomeBones
             // Returning true lets the original run. Shielded characters have every force blocked
             // on every client, but only the client owning the character broadcasts the negation.
             if (!IsShielded(__instance)) return true;
-            var local = Character.localCharacter;
-            if (local == __instance && !forceNegationSent)
+            if (Character.localCharacter == __instance && !forceNegationSent)
             {
                 // Set before the RPC because RpcTarget.All routes the negated force back through
                 // this prefix. That force is then blocked like any other, not negated again.
